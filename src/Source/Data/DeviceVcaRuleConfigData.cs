@@ -1,0 +1,8 @@
+namespace ZenroLin.Data
+{
+    public class DeviceVcaRuleConfigData
+    {
+        public string RuleName { get; set; }
+        public string EventName { get; set; }
+    }
+}

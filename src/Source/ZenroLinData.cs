@@ -1,0 +1,11 @@
+using System;
+
+namespace ZenroLin
+{
+    public class ZenroLinData
+    {
+        public int? Port { get; set; }
+        public string Type { get; set; }
+        public bool? UseDeviceTimestamp { get; set; }
+    }
+}
