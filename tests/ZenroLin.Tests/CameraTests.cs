@@ -140,5 +140,17 @@ namespace ZenroLin.Tests
          Assert.Contains(camera.Output, line => line.StartsWith("POST /SetUnSubscribe 200 ") && line.EndsWith("/subscription/2"));
          Assert.True(_callback.Logged("Event monitor thread stopped"));
       }
+
+      [Fact]
+      public void CameraWithoutCredentialsDeliversAlarms()
+      {
+         var camera = StartCamera("", "", new[] { "tripwireAlarm:1" });
+         _plugin.ActivateChannel(1, true);
+         AssertSubscribed(camera.Output, 2);
+
+         camera.Camera.Input("tripwireAlarm:1 true");
+
+         Assert.True(_callback.Received("1 ZenroLin:tripwireAlarm:1:True"));
+      }
    }
 }

@@ -264,7 +264,7 @@ namespace ZenroLin
 					};
 				}
 
-				using (var httpClient = new HttpClient(httpClientHandler))
+				using (var httpClient = (null != httpClientHandler) ? new HttpClient(httpClientHandler) : new HttpClient())
 				{
 					callback?.Trace(null, "Forcing BASIC auth for long polling requests");
 					httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue(
