@@ -107,7 +107,7 @@ namespace ZenroLin.Tests
 
          _plugin.Terminate();
          Assert.True(_callback.Logged("Event monitor thread stopped"));
-         Assert.Contains(camera.Output, line => line.StartsWith("POST /SetUnSubscribe 200 ") && line.EndsWith("/subscription/2"));
+         Assert.Contains(RecordingCallBack.Snapshot(camera.Output), line => line.StartsWith("POST /SetUnSubscribe 200 ") && line.EndsWith("/subscription/2"));
       }
 
       [Fact]
@@ -134,10 +134,10 @@ namespace ZenroLin.Tests
          AssertSubscribed(camera.Output, 2);
 
          _plugin.ActivateChannel(2, false);
-         Assert.DoesNotContain(camera.Output, line => line.StartsWith("POST /SetUnSubscribe") && line.EndsWith("/subscription/2"));
+         Assert.DoesNotContain(RecordingCallBack.Snapshot(camera.Output), line => line.StartsWith("POST /SetUnSubscribe") && line.EndsWith("/subscription/2"));
 
          _plugin.ActivateChannel(1, false);
-         Assert.Contains(camera.Output, line => line.StartsWith("POST /SetUnSubscribe 200 ") && line.EndsWith("/subscription/2"));
+         Assert.Contains(RecordingCallBack.Snapshot(camera.Output), line => line.StartsWith("POST /SetUnSubscribe 200 ") && line.EndsWith("/subscription/2"));
          Assert.True(_callback.Logged("Event monitor thread stopped"));
       }
 

@@ -39,6 +39,15 @@ namespace ZenroLin.Tests
          return WaitFor(_events, channelAndRuleId);
       }
 
+      // A copy of the lines, taken under their lock while other threads may still add to them.
+      public static string[] Snapshot(List<string> lines)
+      {
+         lock (lines)
+         {
+            return lines.ToArray();
+         }
+      }
+
       // Waits up to ten seconds for a line that contains the text.
       public static bool WaitFor(List<string> lines, string text)
       {
