@@ -27,6 +27,9 @@ namespace ZenroLin.Tests
          Assert.Equal("3", table.GetObjectId(0, Box(0.6, 0.6, 0.3), now));
          Assert.Equal("4", table.GetObjectId(0, Box(0.6, 0.6, 0.3, identifier: "car"), now));
          Assert.Equal("4", table.GetObjectId(0, Box(0, 0, 0.1, identifier: "car"), now));
+         // The same class at the same place from another source is another object.
+         Assert.Equal("5", table.GetObjectId(1, Box(0, 0, 0.5), now));
+         Assert.Equal("1", table.GetObjectId(0, Box(0, 0, 0.5), now));
          Assert.Null(table.GetObjectId(0, null, now));
       }
 

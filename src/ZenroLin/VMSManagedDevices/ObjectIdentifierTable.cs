@@ -133,6 +133,12 @@ namespace OnvifPluginHelpers
             {
                var tableObject = item.Value.Object;
 
+               if (item.Value.Source != source)
+               {
+                  // Source mismatch - skip this.
+                  continue;
+               }
+
                if (tableObject.ClassId != detectedObject.ClassId)
                {
                   // Class mismatch - skip this.
