@@ -245,7 +245,7 @@ namespace ZenroLin
 				lock (_lock)
 				{
 					_longPollingPort	= portConfig?.Port?.LongPollingPort?.Value ?? 8080;
-					_longPollingHttp	= portConfig?.Port?.EnableLongPollingHttp?.Value ?? true;
+					_longPollingHttp	= !driverConfigData.Secure && (portConfig?.Port?.EnableLongPollingHttp?.Value ?? true);
 				}
 				callback?.Trace(null, "Long polling port {0} ({1})", LongPollingPort, LongPollingHttp ? "HTTP" : "HTTPS");
 
