@@ -2,7 +2,7 @@ using VMSManagedDevices;
 
 namespace OnvifPluginHelpers
 {
-   internal static class DetecttionRectExtensions
+   internal static class DetectionRectExtensions
    {
       public static void Normalize(this DetectionRect detectionRect)
       {
