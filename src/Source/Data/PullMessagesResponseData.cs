@@ -77,7 +77,7 @@ namespace ZenroLin.Data
         public UIntData TargetId { get; set; }
 
         [XmlElement(ElementName = "rect")]
-        public RectData Rest { get; set; }
+        public RectData Rect { get; set; }
     }
 
     public class DataItemData
