@@ -13,7 +13,6 @@ namespace OnvifPluginHelpers
          {
             int dataSize = Math.Min(size, data.Length);
 
-            UInt32 line = 1;
             UInt32 column = 0;
 
             UInt32 offsetColumn = 0;
@@ -55,7 +54,6 @@ namespace OnvifPluginHelpers
 
                      dump.Append("\n");
 
-                     ++line;
                      column = 0;
                   }
 
